@@ -1,0 +1,25 @@
+namespace Plugins.Socket
+{
+    public class BrowserMessage
+    {
+        string _processName;
+        int? _processId;
+        string _title;
+        bool? _isPrivate;
+        string _url;
+        string _docType;
+        string _document;
+        string _documentName;
+        string _documentGroup;
+
+        public string ProcessName { get => _processName; set => _processName = value; }
+        public int? ProcessId { get => _processId; set => _processId = value; }
+        public string Title { get => _title; set => _title = value; }
+        public bool? IsPrivate { get => _isPrivate; set => _isPrivate = value; }
+        public string Url { get => _url; set => _url = value; }
+        public string DocumentType { get => _docType; set => _docType = value; }
+        public string Document { get => _document; set => _document = value; }
+        public string DocumentName { get => _documentName; set => _documentName = value; }
+        public string DocumentGroup { get => _documentGroup; set => _documentGroup = value; }
+    }
+}
