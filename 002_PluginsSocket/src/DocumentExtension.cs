@@ -9,7 +9,6 @@ namespace Plugins.Socket
     {
         public DocumentExtension()
         {
-            KeepClean = false;
         }
 
         protected override void OnMessage(MessageEventArgs e)
