@@ -9,7 +9,7 @@ namespace ManicTime.Mac.AppSettings
     {
         public static void SetMacClientDefaults(this GlobalAppSettings appSettings)
         {
-            var userDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            var userDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Library");
 
             appSettings.SetClientDefaults();
