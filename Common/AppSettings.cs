@@ -123,12 +123,12 @@ namespace Oblatix.ManicTime.Shared.AppSettings
 
         private DynamicSettings ReadSaved()
         {
-            var json = string.Empty;
+            var (path, json) = (SavedFilePath, string.Empty);
             IOHelper.PerformIOActionWithRetry(() =>
             {
-                if (File.Exists(SavedFilePath))
+                if (File.Exists(path))
                 {
-                    json = File.ReadAllText(SavedFilePath);
+                    json = File.ReadAllText(path);
                 }
             });
             return new DynamicSettings(json);
@@ -155,10 +155,11 @@ namespace Oblatix.ManicTime.Shared.AppSettings
 
             public Task CommitAsync()
             {
+                var path = _owner.SavedFilePath;
                 IOHelper.PerformIOActionWithRetry(() =>
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(_owner.SavedFilePath));
-                    File.WriteAllText(_owner.SavedFilePath, _saved.ToString());
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    File.WriteAllText(path, _saved.ToString());
                 });
                 return Task.CompletedTask;
             }

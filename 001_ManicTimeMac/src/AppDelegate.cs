@@ -33,11 +33,9 @@ namespace ManicTime.Mac
             var defaults = new GlobalAppSettings();
             defaults.SetMacClientDefaults();
             var dataDir = defaults.Defaults.GetValue<string>("paths.dataDir");
-            var settings = new GlobalAppSettings(
+            return new GlobalAppSettings(
                 new ReadOnlyFileSettingsSource(Path.Combine(dataDir, "ReadOnlySettings.json")),
-                new RuntimeSettingsSource(new DynamicSettings()));
-            settings.SetMacClientDefaults();
-            return settings;
+                new RuntimeSettingsSource(new DynamicSettings())) { Defaults = defaults.Defaults };
         }
 
         public static CloudCredentialsViewController ShowSetupWizard(GlobalAppSettings settings)

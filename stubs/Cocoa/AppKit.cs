@@ -80,7 +80,7 @@ namespace AppKit
                 {
                     choices["click " + method.GetCustomAttribute<ActionAttribute>().Selector] = () => method.Invoke(owner, [owner]);
                 }
-                foreach (var outlet in owner.GetType().GetProperties(members).Where(p => p.IsDefined(typeof(OutletAttribute))))
+                foreach (var outlet in owner.Outlets())
                 {
                     if (outlet.GetValue(owner) is NSButton box)
                     {

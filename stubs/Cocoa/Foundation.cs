@@ -44,13 +44,15 @@ namespace Foundation
         protected NSObject LoadNib(string name)
         {
             var type = GetType().Assembly.GetTypes().Single(t => t.GetCustomAttribute<RegisterAttribute>()?.Name == name);
-            foreach (var outlet in GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                .Where(p => p.IsDefined(typeof(OutletAttribute))))
+            foreach (var outlet in Outlets())
             {
                 outlet.SetValue(this, Activator.CreateInstance(outlet.PropertyType, true));
             }
             return (NSObject)Activator.CreateInstance(type, new NSCoder());
         }
+
+        internal IEnumerable<PropertyInfo> Outlets() => GetType()
+            .GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where(p => p.IsDefined(typeof(OutletAttribute)));
 
         public void InvokeOnMainThread(Action action) => RunOnMainThread(action);
 
