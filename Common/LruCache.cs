@@ -1,21 +1,18 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Finkit.ManicTime.Shared
 {
-    // Keeps at most capacity entries (when given), dropping the least recently used, each for expiresIn (when given).
+    // Keeps each entry for expiresIn (when given); no caller gives a capacity.
     public class LruCache<TKey, TValue>
     {
-        private readonly int? _capacity;
         private readonly TimeSpan? _expiresIn;
-        private readonly Dictionary<TKey, (TValue Value, DateTime Added, DateTime Used)> _items;
+        private readonly Dictionary<TKey, (TValue Value, DateTime Added)> _items;
 
         public LruCache(int? capacity, TimeSpan? expiresIn, IEqualityComparer<TKey> comparer)
         {
-            _capacity = capacity;
             _expiresIn = expiresIn;
-            _items = new Dictionary<TKey, (TValue, DateTime, DateTime)>(comparer);
+            _items = new Dictionary<TKey, (TValue, DateTime)>(comparer);
         }
 
         public TValue this[TKey key]
@@ -24,11 +21,7 @@ namespace Finkit.ManicTime.Shared
             {
                 lock (_items)
                 {
-                    _items[key] = (value, DateTime.UtcNow, DateTime.UtcNow);
-                    if (_items.Count > _capacity)
-                    {
-                        _items.Remove(_items.MinBy(item => item.Value.Used).Key);
-                    }
+                    _items[key] = (value, DateTime.UtcNow);
                 }
             }
         }
@@ -46,7 +39,6 @@ namespace Finkit.ManicTime.Shared
                     _items.Remove(key);
                     return default;
                 }
-                _items[key] = (item.Value, item.Added, DateTime.UtcNow);
                 return item.Value;
             }
         }
