@@ -47,10 +47,13 @@ public class MacClientTests
         new AssistiveViewController(AppDelegate.CreateSettings()).ShowWindow(null);
         NSApplication.Perform("click btnOnSkip:");
         Assert.False(DontShowAccessibilityView());
-        new AssistiveViewController(AppDelegate.CreateSettings()).ShowWindow(null);
+        var settings = AppDelegate.CreateSettings();
+        var busy = settings.GetUpdaterAsync().Result; // the setting is saved after the window closed
+        new AssistiveViewController(settings).ShowWindow(null);
         NSApplication.Perform("check cbDontShowAgain");
         NSApplication.Perform("click btnOnSkip:");
-        Assert.True(DontShowAccessibilityView());
+        busy.Dispose();
+        Until(_ => DontShowAccessibilityView());
     }
 
     [Fact]

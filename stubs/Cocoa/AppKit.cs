@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Foundation;
 
 namespace AppKit
@@ -36,7 +37,9 @@ namespace AppKit
     public class NSButton : NSView
     {
         public string Title { get; set; }
-        public NSCellStateValue State { get; set; }
+        private NSCellStateValue _state;
+        // As in AppKit, a control is read on the main thread only.
+        public NSCellStateValue State { get => Thread.CurrentThread == MainThread ? _state : throw new InvalidOperationException("AppKit used off the main thread"); set => _state = value; }
         public bool Enabled { get; set; } = true;
         public event EventHandler Activated;
 

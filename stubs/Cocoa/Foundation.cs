@@ -26,7 +26,7 @@ namespace Foundation
     public class NSObject : IDisposable
     {
         private static readonly BlockingCollection<Action> MainQueue = new();
-        private static readonly Thread MainThread = new(() =>
+        protected static readonly Thread MainThread = new(() =>
         {
             foreach (var action in MainQueue.GetConsumingEnumerable())
             {

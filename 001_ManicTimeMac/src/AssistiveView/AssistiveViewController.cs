@@ -124,9 +124,10 @@ namespace ManicTime.Mac.AssistiveView
         private async Task UpdateDontShowAgainWindowSetting()
         {
             _globalAppSettings.GetSnapshot();
+            var dontShowAgain = cbDontShowAgain.State == NSCellStateValue.On;
 
             using var updater = await _globalAppSettings.GetUpdaterAsync().ConfigureAwait(false);
-            updater.Update("tracking.dontShowAccessibilityView", (cbDontShowAgain.State == NSCellStateValue.On), UpdateOptions.Overwrite);
+            updater.Update("tracking.dontShowAccessibilityView", dontShowAgain, UpdateOptions.Overwrite);
             await updater.CommitAsync().ConfigureAwait(false);
         }
 
