@@ -261,12 +261,12 @@ namespace ManicTime.Mac.ConfigurationWizard.CloudCredentialsView
 
             InvokeOnMainThread(() => { System.Threading.Monitor.Enter(_invocationCancellationSyncRoot); });
 
-            _invocationCancellationTokenSource = new CancellationTokenSource();
-            cancellationToken = _invocationCancellationTokenSource.Token;
+            var tokenSource = _invocationCancellationTokenSource = new CancellationTokenSource();
+            cancellationToken = tokenSource.Token;
             return new Disposable(() =>
             {
-                _invocationCancellationTokenSource?.Dispose();
-                _invocationCancellationTokenSource = null;
+                tokenSource.Dispose();
+                Interlocked.CompareExchange(ref _invocationCancellationTokenSource, null, tokenSource);
 
                 InvokeOnMainThread(() => { System.Threading.Monitor.Exit(_invocationCancellationSyncRoot); });
             });
