@@ -80,6 +80,7 @@ namespace Plugins.Socket
         {
             var newContent = document;
             newContent.DocumentName = document.Title;
+            newContent.DocumentGroup = ExtractUrlHost(document.Document, "firefox");
 
             document.DocumentType = "firefox";
             return ParseDocumentInformation(document);
