@@ -37,7 +37,7 @@ public class PluginTests
     {
         const BindingFlags field = BindingFlags.Instance | BindingFlags.NonPublic;
         var server = typeof(SocketDocumentRetreiver).GetField("_documentSocketServer", field).GetValue(Registry.Get<IDocumentRetreiver>());
-        ((WebSocketServer)typeof(DocumentSocketServer).GetField("_wssv", field).GetValue(server)).Stop();
+        ((WebSocketServer)typeof(DocumentSocketServer).GetField("_webSocketServer", field).GetValue(server)).Stop();
         Thread.Sleep(2500);
         Send("{'processName':'restarted','document':'https://example.org/'}");
         Assert.Equal("example.org", Document("restarted").WindowTitle);

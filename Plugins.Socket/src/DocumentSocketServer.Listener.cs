@@ -6,15 +6,15 @@ namespace Plugins.Socket
     public partial class DocumentSocketServer
     {
         // Starts the server on localhost when it is not listening; the timer calls it again every 2 seconds.
-        private void OnClose()
+        private void StartListening()
         {
-            if (_wssv is { IsListening: true })
+            if (_webSocketServer is { IsListening: true })
             {
                 return;
             }
-            _wssv = new WebSocketServer(IPAddress.Loopback, _port, false) { KeepClean = false };
-            _wssv.AddWebSocketService<DocumentExtension>("/");
-            _wssv.Start();
+            _webSocketServer = new WebSocketServer(IPAddress.Loopback, _port, false) { KeepClean = false };
+            _webSocketServer.AddWebSocketService<DocumentExtension>("/");
+            _webSocketServer.Start();
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Plugins.Socket
     public partial class DocumentSocketServer
     {
         private int _port;
-        private WebSocketServer _wssv;
+        private WebSocketServer _webSocketServer;
 
         public static LruCache<int?, BrowserMessage> DocumentCacheById { get; private set; }
         public static LruCache<string, BrowserMessage> DocumentCacheByProcessName { get; private set; }
@@ -30,13 +30,13 @@ namespace Plugins.Socket
             DocumentCacheById = new LruCache<int?, BrowserMessage>(null, expiresIn, null);
             DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(null, expiresIn, null);
 
-            var aTimer = new System.Timers.Timer();
-            aTimer.Elapsed += this.OnClosingTab;
-            aTimer.Interval = 2000;
-            aTimer.AutoReset = true;
-            aTimer.Enabled = true;
+            var timer = new System.Timers.Timer();
+            timer.Elapsed += this.OnTimerElapsed;
+            timer.Interval = 2000;
+            timer.AutoReset = true;
+            timer.Enabled = true;
 
-            this.OnClose();
+            this.StartListening();
         }
 
         public static DocumentInfo GetDocument(string processName, int? processId)
@@ -78,17 +78,16 @@ namespace Plugins.Socket
 
         private static DocumentInfo ManicTimeDocumentInformation(BrowserMessage document)
         {
-            var newContent = document;
-            newContent.DocumentName = document.Title;
-            newContent.DocumentGroup = ExtractUrlHost(document.Document, "firefox");
+            document.DocumentName = document.Title;
+            document.DocumentGroup = ExtractUrlHost(document.Document, "firefox");
 
             document.DocumentType = "firefox";
             return ParseDocumentInformation(document);
         }
 
-        private static string ExtractUrlAddress(string content, string processName)
+        private static string ExtractUrlAddress(string content, string documentType)
         {
-            if (processName == "firefox")
+            if (documentType == "firefox")
             {
                 if (Uri.TryCreate(content, UriKind.Absolute, out var contentUri))
                 {
@@ -100,9 +99,9 @@ namespace Plugins.Socket
             return content;
         }
 
-        private static string ExtractUrlHost(string content, string processName)
+        private static string ExtractUrlHost(string content, string documentType)
         {
-            if (processName == "firefox")
+            if (documentType == "firefox")
             {
                 if (Uri.TryCreate(content, UriKind.Absolute, out var contentUri))
                 {
@@ -110,7 +109,7 @@ namespace Plugins.Socket
                 }
                 return null;
             }
-            if (processName == "chrome")
+            if (documentType == "chrome")
             {
                 return Uri.UnescapeDataString(content);
             }
@@ -122,7 +121,7 @@ namespace Plugins.Socket
         {
             var document = GetBrowserDocument(processName, processId);
             return document is { IsPrivate: { } isPrivate }
-                ? (bool)isPrivate
+                ? isPrivate
                 : false;
         }
 
@@ -131,18 +130,18 @@ namespace Plugins.Socket
             var documentProcess = DocumentCacheById.GetValueOrDefault(processId);
             if (documentProcess == null)
             {
-                var _processName = _mapProcessNames.GetValueOrDefault(processName.ToLowerInvariant()) is { } namas
-                    ? namas.ToLower()
+                var lookupName = _mapProcessNames.GetValueOrDefault(processName.ToLowerInvariant()) is { } mappedName
+                    ? mappedName.ToLower()
                     : processName.ToLowerInvariant();
 
-                documentProcess = DocumentCacheByProcessName.GetValueOrDefault(_processName);
+                documentProcess = DocumentCacheByProcessName.GetValueOrDefault(lookupName);
             }
             return documentProcess;
         }
 
-        private void OnClosingTab(object source, ElapsedEventArgs e)
+        private void OnTimerElapsed(object source, ElapsedEventArgs e)
         {
-            this.OnClose();
+            this.StartListening();
         }
     }
 }
