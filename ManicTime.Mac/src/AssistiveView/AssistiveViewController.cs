@@ -58,7 +58,7 @@ namespace ManicTime.Mac.AssistiveView
             {
                 if (Environment.OSVersion.Version.Major >= 13)
                 {
-                    var s = NSWorkspace.SharedWorkspace.OpenUrl(
+                    NSWorkspace.SharedWorkspace.OpenUrl(
                         NSUrl.FromString(
                             "x-apple.systempreferences:com.apple.preference.security?Privacy_Accessibility"));
                 }
@@ -96,9 +96,9 @@ namespace ManicTime.Mac.AssistiveView
 
         private void RunScript(string scriptText)
         {
-            using (var p = new NSAutoreleasePool())
+            using (new NSAutoreleasePool())
             {
-                using var script = new NSAppleScript(@scriptText);
+                using var script = new NSAppleScript(scriptText);
                 NSDictionary errorDictionary = null;
 
                 try

@@ -95,7 +95,7 @@ namespace ManicTime.Mac.ConfigurationWizard.CloudCredentialsView
 
         public Task<ViewConfigurationResult> ConfigureAsync(ConfigurationState state, CancellationToken cancellationToken)
         {
-            var (tmpState, buttons, responseAction) = _configurationService.ConfigureCredentialsView(state);
+            var (_, buttons, responseAction) = _configurationService.ConfigureCredentialsView(state);
 
             return Task.FromResult(ViewConfigurationResult.LoadWithConfiguration(buttons, responseAction));
         }
@@ -204,11 +204,10 @@ namespace ManicTime.Mac.ConfigurationWizard.CloudCredentialsView
                     throw new InvalidOperationException("User Identity '" + cloudIdentity.Name + "' is unauthenticated.");
                 }
 
-                var cloudAuthData = new CloudAuthorizationData(
+                return new CloudAuthorizationData(
                     authorization.AccessToken, authorization.RefreshToken,
                     authorization.AccessTokenExpiration, authorization.AuthenticationTime,
                     cloudIdentity.Name);
-                return cloudAuthData;
             }
             catch (TaskCanceledException tce) when (tce.CancellationToken == cancellationToken)
             {
@@ -259,7 +258,7 @@ namespace ManicTime.Mac.ConfigurationWizard.CloudCredentialsView
                 _invocationCancellationTokenSource?.Cancel();
             }
 
-            InvokeOnMainThread(() => { System.Threading.Monitor.Enter(_invocationCancellationSyncRoot); });
+            InvokeOnMainThread(() => { Monitor.Enter(_invocationCancellationSyncRoot); });
 
             var tokenSource = _invocationCancellationTokenSource = new CancellationTokenSource();
             cancellationToken = tokenSource.Token;
@@ -268,7 +267,7 @@ namespace ManicTime.Mac.ConfigurationWizard.CloudCredentialsView
                 tokenSource.Dispose();
                 Interlocked.CompareExchange(ref _invocationCancellationTokenSource, null, tokenSource);
 
-                InvokeOnMainThread(() => { System.Threading.Monitor.Exit(_invocationCancellationSyncRoot); });
+                InvokeOnMainThread(() => { Monitor.Exit(_invocationCancellationSyncRoot); });
             });
         }
 
@@ -284,7 +283,7 @@ namespace ManicTime.Mac.ConfigurationWizard.CloudCredentialsView
 
     class OpenTargetBlankUrlsWithDefaultBrowserDelegate : WKUIDelegate
     {
-        private readonly System.Func<AppKit.NSWindow> _getWindowInstance;
+        private readonly Func<AppKit.NSWindow> _getWindowInstance;
 
         public OpenTargetBlankUrlsWithDefaultBrowserDelegate(Func<AppKit.NSWindow> getWindowInstance)
         {
